@@ -1,0 +1,32 @@
+namespace Quanovex.Migrations
+{
+    using Microsoft.AspNet.Identity;
+    using Microsoft.AspNet.Identity.EntityFramework;
+    using System.CodeDom.Compiler;
+    using System.Data.Entity;
+    using System.Data.Entity.Infrastructure;
+    using System.Data.Entity.Migrations;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.5.1")]
+    public sealed partial class attivo : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(attivo));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "202505072306474_attivo"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}
