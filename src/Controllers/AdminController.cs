@@ -303,7 +303,7 @@ namespace QuanoVex.Controllers
             {
                 _context.ArticoloBlog.Remove(c);
                 _context.SaveChanges();
-                TempData["Success"] = "Articolo eliminato con successo!";
+                TempData["Successo"] = "Articolo eliminato con successo!";
             }
             else
             {
@@ -581,7 +581,7 @@ namespace QuanoVex.Controllers
 
             try
             {
-                using (SmtpClient smtp = new SmtpClient("smtps.aruba.it"))
+                using (SmtpClient smtp = new SmtpClient(global::System.Configuration.ConfigurationManager.AppSettings["SmtpArubaHost"]))
                 {
                     smtp.Port = 587;
                     smtp.Credentials = new NetworkCredential(mittente, password);

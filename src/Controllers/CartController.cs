@@ -840,7 +840,7 @@ namespace QuanoVex.Controllers
 
 				if (ordine == null) return;
 
-				SmtpClient smtp = new SmtpClient("smtps.aruba.it")
+				SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["SmtpArubaHost"])
 				{
 					Port = 587,
 					Credentials = new NetworkCredential(senderEmail, senderPassword),
@@ -958,7 +958,7 @@ namespace QuanoVex.Controllers
 
 				if (ordine == null) return;
 
-				SmtpClient smtp = new SmtpClient("smtps.aruba.it")
+				SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["SmtpArubaHost"])
 				{
 					Port = 587,
 					Credentials = new NetworkCredential(senderEmail, senderPassword),
@@ -1096,7 +1096,7 @@ namespace QuanoVex.Controllers
 
 				if (ordine == null) return;
 
-				SmtpClient smtp = new SmtpClient("smtps.aruba.it")
+				SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["SmtpArubaHost"])
 				{
 					Port = 587,
 					Credentials = new NetworkCredential(senderEmail, senderPassword),
@@ -1286,7 +1286,7 @@ namespace QuanoVex.Controllers
 			string senderEmail = ConfigurationManager.AppSettings["EmailSender"];
 			string senderPassword = ConfigurationManager.AppSettings["EmailPassword"];
 
-			SmtpClient smtp = new SmtpClient("smtps.aruba.it")
+			SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["SmtpArubaHost"])
 			{
 				Port = 587,
 				Credentials = new NetworkCredential(senderEmail, senderPassword),
@@ -1415,7 +1415,7 @@ namespace QuanoVex.Controllers
 			string senderEmail = ConfigurationManager.AppSettings["EmailSender"];
 			string senderPassword = ConfigurationManager.AppSettings["EmailPassword"];
 
-			SmtpClient smtp = new SmtpClient("smtps.aruba.it")
+			SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["SmtpArubaHost"])
 			{
 				Port = 587,
 				Credentials = new NetworkCredential(senderEmail, senderPassword),

@@ -1,11 +1,8 @@
-using CacheSample.Caching;
 using Quanovex.Dto;
 using Quanovex.Models;
 using QuanoVex.Api.Controllers;
 using QuanoVex.Dto;
 using QuanoVex.Enums;
-using QuanoVex.Extensions;
-using QuanoVex.Manager;
 using QuanoVex.Models;
 using Newtonsoft.Json;
 using System;
@@ -39,7 +36,7 @@ namespace QuanoVex.Controllers
 			var placeId = ConfigurationManager.AppSettings["PlaceId"];
 			var apiKey = ConfigurationManager.AppSettings["PlacesApiKey"];
 
-			var url = $"https://maps.googleapis.com/maps/api/place/details/json?placeid={placeId}&fields=reviews&language=it&key={apiKey}";
+			var url = $"{ConfigurationManager.AppSettings["PlacesApiUrl"]}?placeid={placeId}&fields=reviews&language=it&key={apiKey}";
 
 			var response = await _httpClient.GetAsync(url);
 			var json = await response.Content.ReadAsStringAsync();
@@ -103,7 +100,7 @@ namespace QuanoVex.Controllers
 				string senderEmail = ConfigurationManager.AppSettings["EmailSender"];
 				string senderPassword = ConfigurationManager.AppSettings["EmailPassword"];
 
-				SmtpClient smtpClient = new SmtpClient("smtp.gmail.com")
+				SmtpClient smtpClient = new SmtpClient(ConfigurationManager.AppSettings["SmtpGmailHost"])
 				{
 					Port = 587,
 					Credentials = new NetworkCredential(senderEmail, senderPassword),
@@ -387,7 +384,7 @@ namespace QuanoVex.Controllers
 			string senderEmail = ConfigurationManager.AppSettings["EmailSender"];
 			string senderPassword = ConfigurationManager.AppSettings["EmailPassword"];
 
-			SmtpClient smtpClient = new SmtpClient("smtp.gmail.com")
+			SmtpClient smtpClient = new SmtpClient(ConfigurationManager.AppSettings["SmtpGmailHost"])
 			{
 				Port = 587,
 				Credentials = new NetworkCredential(senderEmail, senderPassword),

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="QuanoVex.MvcApplication" Language="C#" %>
