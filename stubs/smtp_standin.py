@@ -24,6 +24,8 @@ def main():
 
     context = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
     context.load_cert_chain(args.cert, args.key)
+    # Mono's TLS client offers only SHA-1 signature algorithms, which OpenSSL refuses above level 0.
+    context.set_ciphers("DEFAULT:@SECLEVEL=0")
     controller = Controller(Mailbox(args.maildir), hostname="127.0.0.1", port=args.port,
                             tls_context=context, require_starttls=True,
                             authenticator=authenticator, auth_required=True)
