@@ -74,6 +74,9 @@ class Handler(BaseHTTPRequestHandler):
         test_pay = re.fullmatch(r"/_test/checkout/sessions/([^/]+)/pay", path)
         if test_pay and method == "POST":
             return self.pay(test_pay.group(1))
+        page = re.fullmatch(r"/pay/([^/]+)", path)
+        if page and page.group(1) in sessions:
+            return self.checkout_page(sessions[page.group(1)])
         if self.headers.get("Authorization") != "Bearer " + self.key:
             return self.error(401, "Invalid API Key provided.", "invalid_request_error")
 
@@ -138,6 +141,18 @@ class Handler(BaseHTTPRequestHandler):
             subscriptions[subscription["id"]] = subscription
             session["subscription"] = subscription["id"]
         return self.answer(session)
+
+    def checkout_page(self, session):
+        """What a customer who follows the session's url sees: the session stays unpaid."""
+        html = ("<html><body><h1>Stripe stand-in</h1><p>Amount: %.2f EUR (%s). No payment can be made here.</p>"
+                "<p><a href='%s'>Back to the shop</a> | <a href='%s'>Cancel</a></p></body></html>"
+                % (session["amount_total"] / 100, session["mode"], session["success_url"], session["cancel_url"]))
+        data = html.encode()
+        self.send_response(200)
+        self.send_header("Content-Type", "text/html; charset=utf-8")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
 
     def answer(self, body, code=200):
         data = json.dumps(body).encode()

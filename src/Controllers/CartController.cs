@@ -127,7 +127,7 @@ namespace QuanoVex.Controllers
 				var model = new ApplicationUserDto()
 				{
 					Nome = externalData.NomeUtente,
-					Cognome = externalData.CognomeDefunto,
+					Cognome = externalData.CognomeUtente,
 					CodiceFiscale = externalData.CodiceFiscaleUtente,
 					Indirizzo = externalData.IndirizzoUtente,
 					Citta = externalData.CittaUtente,

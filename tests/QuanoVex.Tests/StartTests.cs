@@ -7,7 +7,7 @@ public class StartTests
 {
     public static object PartnerData(string nomeDefunto, string partnerEmail = "agenzia@partner.example", string referral = "codice-assente") => new
     {
-        NomeUtente = "Carla", CognomeUtente = "Neri", EmailUtente = "carla.neri@cliente.example",
+        NomeUtente = "Carla", CognomeUtente = "Bassi", EmailUtente = "carla.neri@cliente.example",
         IndirizzoUtente = "Via Roma 1", CittaUtente = "Roma", CAPUtente = "00100", ProvinciaUtente = "RM",
         NomeDefunto = nomeDefunto, CognomeDefunto = "Neri", DataNascita = "1940-03-02", DataMorte = "2026-12-01",
         IndirizzoConsegna = "Chiesa di San Marco, Roma", CodiceReferral = referral,
