@@ -1447,7 +1447,7 @@ namespace QuanoVex.Controllers
 					<div style='margin-bottom: 18px;'>
 						<div style='font-size:16px;'><strong>{item.Quantita}x - {nomeProdottoDettagli}</strong></div>
 					</div>";
-				totaleOrdine += item.Quantita * item.Prezzo;
+				totaleOrdine += item.Prezzo;
 			}
 			string body = $@"
 			<!DOCTYPE html>
@@ -1527,15 +1527,9 @@ namespace QuanoVex.Controllers
 				Body = body,
 			};
 
-			ExternalDataDto externalData = null;
-			string externalKey = Session["ExternalKey"] as string;
-
-			if (!string.IsNullOrEmpty(externalKey))
-			{
-				externalData = MemoryCache.Default.Get(externalKey) as ExternalDataDto;
-			}
-
-			mail.To.Add(externalData?.EmailAziendaPartner);
+			// Stripe's webhook carries no browser session: the partner is reached through the order's referral code.
+			var partner = _context.Referral.FirstOrDefault(x => x.ReferralCode == ordine.ReferralCode)?.ApplicationUser;
+			mail.To.Add(partner?.Email);
 
 			smtp.Send(mail);
 		}
