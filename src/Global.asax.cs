@@ -30,6 +30,9 @@ namespace QuanoVex
             RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}",
                 new { controller = "Home", action = "Index", id = UrlParameter.Optional });
 
+            // Under Mono the first ticket that FormsAuthentication encrypts does not decrypt later: one is spent here.
+            FormsAuthentication.Encrypt(new FormsAuthenticationTicket("start", false, 1));
+
             StripeConfiguration.StripeClient = new StripeClient(
                 ConfigurationManager.AppSettings["StripeSecretKey"],
                 apiBase: ConfigurationManager.AppSettings["StripeApiBase"]);

@@ -101,6 +101,7 @@ namespace QuanoVex.Controllers
 
             var prodotto = new Models.Prodotto
             {
+                Id = Guid.NewGuid(),
                 Nome = model.Nome,
                 Descrizione = model.Descrizione,
                 Prezzo = model.Prezzo,
@@ -215,6 +216,7 @@ namespace QuanoVex.Controllers
 
         [HttpPost]
         [Authorize(Roles = "Admin")]
+        [ValidateInput(false)] // under Mono [AllowHtml] on Testo has no effect
         public ActionResult AddArticle(ArticoloBlog model)
         {
             var imageFile = Request.Files["Immagine"];
@@ -236,6 +238,7 @@ namespace QuanoVex.Controllers
 
             var articolo = new ArticoloBlog
             {
+                Id = Guid.NewGuid(),
                 Titolo = model.Titolo,
                 Testo = model.Testo,
                 DataCreazione = DateTime.Now,
@@ -257,6 +260,7 @@ namespace QuanoVex.Controllers
 
         [HttpPost]
         [Authorize(Roles = "Admin")]
+        [ValidateInput(false)] // under Mono [AllowHtml] on Testo has no effect
         public ActionResult EditArticle(ArticoloBlog model)
         {
             if (!ModelState.IsValid)

@@ -29,7 +29,7 @@ public class Browser
     {
         var browser = new Browser();
         var page = await browser.PostForm("/Account/Login", "/Account/Login", ("email", email), ("password", password));
-        Assert.Contains(email, page);
+        Assert.True(page.Contains(email), page);
         return browser;
     }
 
