@@ -11,7 +11,7 @@ public class WebhookTests
     private const string ApiVersion = "2026-02-25.clover"; // StripeConfiguration.ApiVersion of Stripe.net 50.4.0
 
     /// <summary>Posts an event to the webhook, signed as Stripe signs it (or with a wrong signature).</summary>
-    private static async Task Send(string type, JsonNode data, bool signed = true)
+    internal static async Task Send(string type, JsonNode data, bool signed = true)
     {
         var json = new JsonObject
         {
@@ -30,7 +30,7 @@ public class WebhookTests
     }
 
     /// <summary>An order bought through the cart, with its checkout session paid on the Stripe stand-in.</summary>
-    private static async Task<(string Ordine, JsonNode Session, string Email)> PaidOrder(bool rateale, int consegne = 0, string referral = null, int categoria = 0)
+    internal static async Task<(string Ordine, JsonNode Session, string Email)> PaidOrder(bool rateale, int consegne = 0, string referral = null, int categoria = 0)
     {
         var browser = new Browser();
         var email = $"webhook{Guid.NewGuid():N}@example.com";
