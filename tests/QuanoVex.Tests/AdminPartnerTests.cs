@@ -16,7 +16,7 @@ public class AdminPartnerTests
         return ((string)row["Id"], email, (string)row["ReferralCode"]);
     }
 
-    private static async Task<(string Ordine, string Email)> Paid(string referral = null)
+    internal static async Task<(string Ordine, string Email)> Paid(string referral = null)
     {
         var (ordine, session, email) = await WebhookTests.PaidOrder(rateale: false, referral: referral, categoria: 3);
         await WebhookTests.Send("checkout.session.completed", session);
@@ -107,7 +107,7 @@ public class AdminOrdersTests
     public async Task DashboardListsAPaidOrderAndGestisciOrdineSwitchesIt()
     {
         var admin = await Browser.SignedIn();
-        var (ordine, email) = await AdminPartnerTestsAccess.Paid();
+        var (ordine, email) = await AdminPartnerTests.Paid();
 
         Assert.Contains(email, await admin.Page("/Admin/Dashboard"));
 
@@ -123,7 +123,7 @@ public class AdminOrdersTests
     public async Task StatisticsShowsTheCountAndRevenueOfThePaidOrdersAndEachProduct()
     {
         var admin = await Browser.SignedIn();
-        var (ordine, _) = await AdminPartnerTestsAccess.Paid();
+        var (ordine, _) = await AdminPartnerTests.Paid();
         var prodotto = (string)Db.Scalar("SELECT p.Nome FROM Dettaglios d JOIN Prodottoes p ON p.Id = d.ProdottoId WHERE d.OrdineId = $o", ("$o", ordine));
 
         var page = Regex.Replace(await admin.Page("/Admin/Statistics"), @"\s+", " ");
@@ -138,7 +138,7 @@ public class AdminOrdersTests
     public async Task UserListAndUserProfileShowACustomerInRoleUser()
     {
         var admin = await Browser.SignedIn();
-        var (ordine, email) = await AdminPartnerTestsAccess.Paid();
+        var (ordine, email) = await AdminPartnerTests.Paid();
         var id = (string)Db.Scalar("SELECT Id FROM AspNetUsers WHERE Email = $e", ("$e", email));
         Db.Rows("INSERT INTO AspNetUserRoles (UserId, RoleId) SELECT $id, Id FROM AspNetRoles WHERE Name = 'User'", ("$id", id));
 
@@ -147,15 +147,5 @@ public class AdminOrdersTests
         Assert.Contains($"/Admin/UserProfile/{id}", list);
         Assert.Contains(email, await admin.Page($"/Admin/UserProfile/{id}"));
         Assert.Contains("Request ID", await admin.Page("/Admin/UserProfile"));
-    }
-}
-
-internal static class AdminPartnerTestsAccess
-{
-    public static async Task<(string Ordine, string Email)> Paid()
-    {
-        var (ordine, session, email) = await WebhookTests.PaidOrder(rateale: false);
-        await WebhookTests.Send("checkout.session.completed", session);
-        return (ordine, email);
     }
 }

@@ -16,9 +16,9 @@ public class Browser
     public const string AdminEmail = "admin@quanovex.example", AdminPassword = "Admin!QuanoVex1";
     private readonly HttpClient _http;
 
-    public Browser(bool followRedirects = true)
+    public Browser()
     {
-        _http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = followRedirects })
+        _http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
         {
             BaseAddress = new Uri(SiteUrl),
             Timeout = TimeSpan.FromMinutes(3),
@@ -69,7 +69,7 @@ public class Browser
     public Task<HttpResponseMessage> PostJson(string path, object body) =>
         _http.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
 
-    public async Task<FormUrlEncodedContent> FormContent(string formPage, params (string Name, string Value)[] fields) =>
+    private async Task<FormUrlEncodedContent> FormContent(string formPage, params (string Name, string Value)[] fields) =>
         new((await Fields(formPage, fields)).Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
 
     private async Task<List<(string Name, string Value)>> Fields(string formPage, (string Name, string Value)[] fields)
