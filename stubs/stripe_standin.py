@@ -147,17 +147,14 @@ class Handler(BaseHTTPRequestHandler):
         html = ("<html><body><h1>Stripe stand-in</h1><p>Amount: %.2f EUR (%s). No payment can be made here.</p>"
                 "<p><a href='%s'>Back to the shop</a> | <a href='%s'>Cancel</a></p></body></html>"
                 % (session["amount_total"] / 100, session["mode"], session["success_url"], session["cancel_url"]))
-        data = html.encode()
-        self.send_response(200)
-        self.send_header("Content-Type", "text/html; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+        self.send(200, html.encode(), "text/html; charset=utf-8")
 
     def answer(self, body, code=200):
-        data = json.dumps(body).encode()
+        self.send(code, json.dumps(body).encode(), "application/json")
+
+    def send(self, code, data, content_type):
         self.send_response(code)
-        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(data)))
         self.send_header("Request-Id", new_id("req"))
         self.end_headers()
