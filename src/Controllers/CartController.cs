@@ -13,12 +13,14 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.UI.WebControls.WebParts;
+using QuanoVex.Constants;
 using QuanoVex.Dto;
 using QuanoVex.Enums;
 using QuanoVex.Models;
 using Quanovex.Dto;
 using Quanovex.Models;
 using Microsoft.Ajax.Utilities;
+using Microsoft.AspNet.Identity.EntityFramework;
 using Stripe;
 using Stripe.Checkout;
 
@@ -192,6 +194,7 @@ namespace QuanoVex.Controllers
 				user.Id = Guid.NewGuid().ToString();
 				user.UserName = dto.Email;
 				user.Email = dto.Email;
+				user.Roles.Add(new IdentityUserRole { UserId = user.Id, RoleId = RolesConstants.UserId.ToString() });
 				_context.Users.Add(user);
 			}
 

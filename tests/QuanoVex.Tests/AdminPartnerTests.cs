@@ -140,10 +140,10 @@ public class AdminOrdersTests
         var admin = await Browser.SignedIn();
         var (ordine, email) = await AdminPartnerTests.Paid();
         var id = (string)Db.Scalar("SELECT Id FROM AspNetUsers WHERE Email = $e", ("$e", email));
-        Db.Rows("INSERT INTO AspNetUserRoles (UserId, RoleId) SELECT $id, Id FROM AspNetRoles WHERE Name = 'User'", ("$id", id));
 
         var list = await admin.Page("/Admin/UserList");
         Assert.Contains(email, list);
+        Assert.Contains((string)Db.Scalar("SELECT p.Nome FROM Dettaglios d JOIN Prodottoes p ON p.Id = d.ProdottoId WHERE d.OrdineId = $o", ("$o", ordine)), list);
         Assert.Contains($"/Admin/UserProfile/{id}", list);
         Assert.Contains(email, await admin.Page($"/Admin/UserProfile/{id}"));
         Assert.Contains("Request ID", await admin.Page("/Admin/UserProfile"));
