@@ -35,11 +35,23 @@ namespace QuanoVex.Controllers
 			_context = new ApplicationDbContext();
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				_context.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+
 
 		[HttpPost]
 		public ActionResult AddToCart([System.Web.Http.FromBody] OrdineDto dto)
 		{
 			var carrello = (OrdineDto)Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+
+			foreach (var item in dto.SelectedProducts)
+				item.Prezzo = _context.Prodotto.Find(item.AbbonamentoId ?? item.ProdottoId)?.Prezzo ?? 0;
 
 			if (!carrello.SelectedProducts.Any())
 			{
@@ -117,7 +129,7 @@ namespace QuanoVex.Controllers
 
 			if (!string.IsNullOrEmpty(externalKey))
 			{
-				externalData = MemoryCache.Default.Get(externalKey) as ExternalDataDto;
+				externalData = MemoryCache.Default.Get(externalKey) as ExternalDataDto ?? externalData;
 			}
 
 			var utente = User.Identity.IsAuthenticated
@@ -198,18 +210,22 @@ namespace QuanoVex.Controllers
 				_context.Users.Add(user);
 			}
 
-			user.Nome = dto?.Nome;
-			user.Cognome = dto?.Cognome;
-			user.Indirizzo = dto.Indirizzo;
-			user.CAP = dto.CAP;
-			user.Città = dto.Citta;
-			user.Provincia = dto.Provincia;
-			user.CodiceFiscale = dto?.CodiceFiscale;
-			user.PhoneNumber = dto.PhoneNumber;
-			user.PartitaIVA = dto?.PartitaIva;
-			user.SDI = dto?.SDI;
-			user.RagioneSociale = dto?.RagioneSociale;
-			user.Azienda = dto.Azienda;
+			// A registered customer's data change only when that customer is signed in.
+			if (_context.Entry(user).State == System.Data.Entity.EntityState.Added || user.UserName == User.Identity.Name)
+			{
+				user.Nome = dto?.Nome;
+				user.Cognome = dto?.Cognome;
+				user.Indirizzo = dto.Indirizzo;
+				user.CAP = dto.CAP;
+				user.Città = dto.Citta;
+				user.Provincia = dto.Provincia;
+				user.CodiceFiscale = dto?.CodiceFiscale;
+				user.PhoneNumber = dto.PhoneNumber;
+				user.PartitaIVA = dto?.PartitaIva;
+				user.SDI = dto?.SDI;
+				user.RagioneSociale = dto?.RagioneSociale;
+				user.Azienda = dto.Azienda;
+			}
 
 			Session.SetString("Id", user.Id);
 
@@ -585,7 +601,7 @@ namespace QuanoVex.Controllers
 				}
 				else
 				{
-					var prodottoBase = prodotti.FirstOrDefault(x => x.Id == product.ProdottoId).Nome;
+					var prodottoBase = prodotti.FirstOrDefault(x => x.Id == product.ProdottoId)?.Nome;
 					product.NomeProdotto = prodottoBase;
 				}
 
@@ -739,7 +755,7 @@ namespace QuanoVex.Controllers
 			if (Guid.TryParse(ordineIdString, out var ordineId))
 			{
 				var ordine = await _context.Ordine.FindAsync(ordineId);
-				if (ordine != null && !ordine.Pagato)
+				if (ordine != null)
 				{
 					ordine.Pagato = true;
 					ordine.PagamentoRateale = false;
@@ -941,7 +957,9 @@ namespace QuanoVex.Controllers
 
 				mail.To.Add(new MailAddress(ordine.ApplicationUser.Email, $"{ordine.ApplicationUser.Nome} {ordine.ApplicationUser.Cognome}"));
 
-				smtp.Send(mail);
+				using (smtp)
+				using (mail)
+					smtp.Send(mail);
 			}
 			catch (Exception)
 			{
@@ -1052,7 +1070,7 @@ namespace QuanoVex.Controllers
                     <div class='progress-bar'>
                         <div class='progress-fill'></div>
                     </div>
-                    <p style='text-align: center;'>{rataCorrente} di {ordine.TotaleRate} rate completate ({(rataCorrente * 100 / ordine.TotaleRate):F1}%)</p>
+                    <p style='text-align: center;'>{rataCorrente} di {ordine.TotaleRate} rate completate ({(rataCorrente * 100m / ordine.TotaleRate):F1}%)</p>
                     
                     <p>Ti rimangono <strong>{ordine.TotaleRate - rataCorrente} rate</strong> per completare il pagamento.</p>
                     {(rataCorrente < ordine.TotaleRate ? $"<p>La prossima rata verrà addebitata automaticamente il {DateTime.Now.AddMonths(1):dd/MM/yyyy}.</p>" : "")}
@@ -1079,7 +1097,9 @@ namespace QuanoVex.Controllers
 
 				mail.To.Add(new MailAddress(ordine.ApplicationUser.Email, $"{ordine.ApplicationUser.Nome} {ordine.ApplicationUser.Cognome}"));
 
-				smtp.Send(mail);
+				using (smtp)
+				using (mail)
+					smtp.Send(mail);
 			}
 			catch (Exception)
 			{
@@ -1222,7 +1242,9 @@ namespace QuanoVex.Controllers
 
 				mail.To.Add(new MailAddress(ordine.ApplicationUser.Email, $"{ordine.ApplicationUser.Nome} {ordine.ApplicationUser.Cognome}"));
 
-				smtp.Send(mail);
+				using (smtp)
+				using (mail)
+					smtp.Send(mail);
 			}
 			catch (Exception)
 			{
@@ -1270,9 +1292,13 @@ namespace QuanoVex.Controllers
 					}
 				}
 			}
+			catch (StripeException)
+			{
+				return new HttpStatusCodeResult(400);
+			}
 			catch (Exception)
 			{
-				return new HttpStatusCodeResult(200);
+				return new HttpStatusCodeResult(500);
 			}
 
 			return new HttpStatusCodeResult(200);
@@ -1410,7 +1436,9 @@ namespace QuanoVex.Controllers
 
 			mail.To.Add(senderEmail);
 
-			smtp.Send(mail);
+			using (smtp)
+			using (mail)
+				smtp.Send(mail);
 		}
 
 		private void SendPartnerEmail(Guid ordineId)
@@ -1534,7 +1562,9 @@ namespace QuanoVex.Controllers
 			var partner = _context.Referral.FirstOrDefault(x => x.ReferralCode == ordine.ReferralCode)?.ApplicationUser;
 			mail.To.Add(partner?.Email);
 
-			smtp.Send(mail);
+			using (smtp)
+			using (mail)
+				smtp.Send(mail);
 		}
 		#endregion
 	}

@@ -20,9 +20,9 @@ public class ShopTests
         Assert.Contains("\"succeded\":true", await response.Content.ReadAsStringAsync());
     }
 
-    public static object Customer(string email) => new
+    public static object Customer(string email, string nome = "Luca") => new
     {
-        Nome = "Luca", Cognome = "Blu", Email = email, CodiceFiscale = "BLULCU80A01H501X", Indirizzo = "Via Po 2",
+        Nome = nome, Cognome = "Blu", Email = email, CodiceFiscale = "BLULCU80A01H501X", Indirizzo = "Via Po 2",
         Citta = "Torino", CAP = "10100", Provincia = "TO", PhoneNumber = "0111234567", Newsletter = true, MessaggioBiglietto = "",
     };
 
@@ -73,8 +73,8 @@ public class ShopTests
         var mensile = HomeTests.AddProduct("Abbonamento Otto", 30m, 2, consegne: 8);
         var browser = new Browser();
 
-        await Add(browser, Line(bouquet, 40m, 2, 0, colore: "Rosso"));
-        await Add(browser, Line(bouquet, 30m, 1, 2, mensile, consegne: 2));
+        await Add(browser, Line(bouquet, 1m, 2, 0, colore: "Rosso"));
+        await Add(browser, Line(bouquet, 1m, 1, 2, mensile, consegne: 2));
 
         var items = JsonDocument.Parse(await (await browser.Get("/Cart/GetCartItems")).Content.ReadAsStringAsync()).RootElement;
         Assert.Equal(110m, items.GetProperty("totale").GetDecimal());
@@ -143,6 +143,11 @@ public class ShopTests
         Assert.Equal(13L, lines[1]["Date"]);
         Assert.Equal("Luca", Db.Scalar("SELECT Nome FROM AspNetUsers WHERE Email = $e", ("$e", email)));
         Assert.Equal(1L, Db.Scalar("SELECT COUNT(*) FROM Newsletters WHERE Email = $e", ("$e", email)));
+
+        var other = new Browser();
+        await Add(other, Line(bouquet, 20m, 1, 0));
+        Assert.Contains("\"succeded\":true", await (await other.PostJson("/Cart/FinalizeCart", Customer(email, "Mario"))).Content.ReadAsStringAsync());
+        Assert.Equal("Luca", Db.Scalar("SELECT Nome FROM AspNetUsers WHERE Email = $e", ("$e", email)));
     }
 
     [Fact]
@@ -219,5 +224,9 @@ public class ShopTests
         var session = (await Checkout(browser, rateale: false)).GetProperty("id").GetString();
         await Stripe("POST", $"/_test/checkout/sessions/{session}/pay");
         Assert.Contains("href=\"http://partner.example/grazie\"", await browser.Page($"/Cart/PaymentSuccess?sessionId={session}"));
+
+        var expired = new Browser();
+        await expired.Page($"/Home/Dettaglio/{corona}?externalKey=scaduta");
+        Assert.Contains("<h1>Carrello", await expired.Page("/Cart/GetCart"));
     }
 }

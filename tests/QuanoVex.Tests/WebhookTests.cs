@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -26,7 +27,7 @@ public class WebhookTests
         var request = new StringContent(json, Encoding.UTF8, "application/json");
         request.Headers.Add("Stripe-Signature", $"t={t},v1={v1}");
         var response = await new Browser().Post("/Cart/StripeWebhook", request);
-        Assert.True(response.IsSuccessStatusCode);
+        Assert.Equal(signed ? HttpStatusCode.OK : HttpStatusCode.BadRequest, response.StatusCode);
     }
 
     /// <summary>An order bought through the cart, with its checkout session paid on the Stripe stand-in.</summary>
@@ -68,6 +69,7 @@ public class WebhookTests
         Db.Rows("INSERT INTO Referrals (ReferralId, ReferralCode, IsAttivo, ApplicationUserId, ApplicationUser_Id) VALUES ($r, $c, 1, $id, $id)",
             ("$r", Guid.NewGuid().ToString()), ("$c", code), ("$id", partnerId));
         var (ordine, session, email) = await PaidOrder(rateale: false, referral: code, categoria: 3);
+        await new Browser().Page($"/Cart/PaymentSuccess?sessionId={session["id"]}");
 
         await Send("checkout.session.completed", session);
 
