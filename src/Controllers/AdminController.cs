@@ -29,6 +29,15 @@ namespace QuanoVex.Controllers
             _context = new ApplicationDbContext();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _context.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         [Authorize(Roles = "Admin")]
         public ActionResult Dashboard()
         {
@@ -92,7 +101,7 @@ namespace QuanoVex.Controllers
                 var file = files[i];
                 if (file != null && file.ContentLength > 0)
                 {
-                    string fileName = Path.GetFileName(file.FileName);
+                    string fileName = $"{Guid.NewGuid()}_{Path.GetFileName(file.FileName)}";
                     string path = Path.Combine(caricamenti, fileName);
                     file.SaveAs(path);
                     immaginiSalvate.Add("/Content/caricamenti/" + fileName);
@@ -232,7 +241,7 @@ namespace QuanoVex.Controllers
 
             string caricamenti = Server.MapPath("~/Content/caricamenti");
             Directory.CreateDirectory(caricamenti);
-            string fileName = Path.GetFileName(imageFile.FileName);
+            string fileName = $"{Guid.NewGuid()}_{Path.GetFileName(imageFile.FileName)}";
             string filePath = Path.Combine(caricamenti, fileName);
             imageFile.SaveAs(filePath);
 
@@ -281,7 +290,7 @@ namespace QuanoVex.Controllers
             {
                 string caricamenti = Server.MapPath("~/Content/caricamenti");
                 Directory.CreateDirectory(caricamenti);
-                string fileName = Path.GetFileName(file.FileName);
+                string fileName = $"{Guid.NewGuid()}_{Path.GetFileName(file.FileName)}";
                 fullPath = Path.Combine(caricamenti, fileName);
                 file.SaveAs(fullPath);
                 articolo.Immagine = "/Content/caricamenti/" + fileName;
@@ -316,6 +325,7 @@ namespace QuanoVex.Controllers
             return RedirectToAction("ArticleList");
         }
 
+        [Authorize(Roles = "Admin")]
         public ActionResult UserProfile(string id)
         {
             if (id.IsNullOrWhiteSpace())
@@ -521,6 +531,8 @@ namespace QuanoVex.Controllers
         }
 
         [Authorize(Roles = "Admin")]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeletePartner(string id)
         {
             if (id.IsNullOrWhiteSpace())
@@ -578,7 +590,7 @@ namespace QuanoVex.Controllers
             }
         }
 
-        public void SendReferralCode(string ragioneSociale, string emailPartner, string code)
+        private void SendReferralCode(string ragioneSociale, string emailPartner, string code)
         {
             string mittente = global::System.Configuration.ConfigurationManager.AppSettings["EmailSender"];
             string password = global::System.Configuration.ConfigurationManager.AppSettings["EmailPassword"];
@@ -702,6 +714,10 @@ namespace QuanoVex.Controllers
                     return Json(new { success = false, message = "Parametri mancanti" });
                 }
                 SendReferralCode(ragioneSociale, email, code);
+                if (TempData["Errore"] != null)
+                {
+                    return Json(new { success = false, message = TempData["Errore"] });
+                }
                 return Json(new { success = true, message = "Codice referral inviato con successo!" });
             }
             catch (Exception)

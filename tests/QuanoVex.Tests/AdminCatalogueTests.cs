@@ -31,6 +31,7 @@ public class AdminCatalogueTests
         var page = await browser.Page("/Admin/Dashboard");
 
         Assert.Contains("<h1>Accedi</h1>", page);
+        Assert.Contains("<h1>Accedi</h1>", await browser.Page($"/Admin/UserProfile/{Db.Scalar("SELECT Id FROM AspNetUsers WHERE UserName = $e", ("$e", email))}"));
         Assert.DoesNotContain("/Admin/PartnerList", await browser.Page("/"));
     }
 
@@ -40,23 +41,27 @@ public class AdminCatalogueTests
         var admin = await Browser.SignedIn();
         var nome = $"Gigli {Guid.NewGuid():N}";
 
-        var page = await admin.PostFormWithFiles("/Admin/AddProdotto", "/Admin/AddProdotto", Fields(nome), ("Immagine", $"{nome}-1.png", Png));
+        var altra = Png.Append((byte)0).ToArray();
+        var page = await admin.PostFormWithFiles("/Admin/AddProdotto", "/Admin/AddProdotto", Fields(nome), ("Immagine", $"{nome}.png", Png));
         Assert.Contains("Prodotto aggiunto con successo!", page);
-        page = await admin.PostFormWithFiles("/Admin/AddProdotto", "/Admin/AddProdotto", Fields(nome + " bis", "70"), ("Immagine", $"{nome}-2.png", Png), ("Immagine1", $"{nome}-3.png", Png));
+        page = await admin.PostFormWithFiles("/Admin/AddProdotto", "/Admin/AddProdotto", Fields(nome + " bis", "70"), ("Immagine", $"{nome}.png", altra), ("Immagine1", $"{nome}-3.png", Png));
         Assert.Contains(nome + " bis", page);
-        Assert.Contains($"/Content/caricamenti/{nome}-1.png", page);
-        Assert.Equal(Png, await (await admin.Get($"/Content/caricamenti/{nome}-2.png")).Content.ReadAsByteArrayAsync());
+        Assert.Contains($"_{nome}.png", page);
+        string Immagine(string n) => (string)Db.Scalar("SELECT Immagine FROM Prodottoes WHERE Nome = $n", ("$n", n));
+        Assert.Equal(Png, await (await admin.Get(Immagine(nome))).Content.ReadAsByteArrayAsync());
+        Assert.Equal(altra, await (await admin.Get(Immagine(nome + " bis"))).Content.ReadAsByteArrayAsync());
 
         page = await admin.PostFormWithFiles("/Admin/AddProdotto", "/Admin/AddProdotto", Fields(nome + " ter"));
         Assert.Contains("Il campo Immagine è obbligatorio.", WebUtility.HtmlDecode(page));
 
         var id = (string)Db.Scalar("SELECT Id FROM Prodottoes WHERE Nome = $n", ("$n", nome + " bis"));
+        var immagine = Immagine(nome + " bis");
         page = await admin.PostFormWithFiles($"/Admin/EditProdotto/{id}", "/Admin/EditProdotto", Fields(nome + " modificato", "80").Append(("Id", id)).ToArray(), ("Immagine1", "nuova.png", Png));
         Assert.Contains("Prodotto modificato con successo!", page);
         var row = Db.Rows("SELECT Nome, Prezzo, Immagine, Immagine1 FROM Prodottoes WHERE Id = $id", ("$id", id)).Single();
         Assert.Equal(nome + " modificato", row["Nome"]);
         Assert.Equal(80.0, Convert.ToDouble(row["Prezzo"]));
-        Assert.Equal($"/Content/caricamenti/{nome}-2.png", row["Immagine"]);
+        Assert.Equal(immagine, row["Immagine"]);
         Assert.EndsWith("_nuova.png", (string)row["Immagine1"]);
 
         page = await admin.PostForm(null, $"/Admin/DeleteProdotto/{id}");
@@ -79,7 +84,7 @@ public class AdminCatalogueTests
         var id = (string)Db.Scalar("SELECT Id FROM ArticoloBlogs WHERE Titolo = $t", ("$t", titolo));
         page = await admin.PostFormWithFiles($"/Admin/EditArticle/{id}", "/Admin/EditArticle", new[] { ("Id", id), ("Titolo", titolo + " rivisto"), ("Testo", "<p>Bucaneve</p>") });
         Assert.Contains("Articolo modificato con successo!", page);
-        Assert.Equal("/Content/caricamenti/inverno.png", Db.Scalar("SELECT Immagine FROM ArticoloBlogs WHERE Id = $id", ("$id", id)));
+        Assert.EndsWith("_inverno.png", (string)Db.Scalar("SELECT Immagine FROM ArticoloBlogs WHERE Id = $id", ("$id", id)));
         Assert.Contains("<p>Bucaneve</p>", await admin.Page($"/Home/Article/{id}"));
 
         page = await admin.PostForm(null, $"/Admin/DeleteArticle/{id}");

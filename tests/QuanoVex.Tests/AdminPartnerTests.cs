@@ -60,9 +60,11 @@ public class AdminPartnerTests
         string State() => $"{Db.Scalar("SELECT IsAttivo FROM AspNetUsers WHERE Id = $id", ("$id", id))}/{Db.Scalar("SELECT IsAttivo FROM Referrals WHERE ReferralCode = $c", ("$c", code))}";
         var before = State();
 
-        await admin.Page($"/Admin/DeletePartner/{id}");
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.Get($"/Admin/DeletePartner/{id}")).StatusCode);
+        Assert.Equal(before, State());
+        await admin.PostForm("/Admin/PartnerList", $"/Admin/DeletePartner/{id}");
         var switched = State();
-        var page = await admin.Page($"/Admin/DeletePartner/{id}");
+        var page = await admin.PostForm("/Admin/PartnerList", $"/Admin/DeletePartner/{id}");
 
         Assert.Equal("0/1", before);
         Assert.Equal("1/0", switched);
@@ -91,10 +93,11 @@ public class AdminPartnerTests
         var admin = await Browser.SignedIn();
         var email = $"reinvio{Guid.NewGuid():N}@partner.example";
 
-        async Task<JsonElement> Resend(string ragione) => JsonDocument.Parse(await (await admin.Post("/Admin/ResendReferralCode",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["ragioneSociale"] = ragione, ["email"] = email, ["code"] = "CODICE-42" }))).Content.ReadAsStringAsync()).RootElement;
+        FormUrlEncodedContent Form(string ragione) => new(new Dictionary<string, string> { ["ragioneSociale"] = ragione, ["email"] = email, ["emailPartner"] = email, ["code"] = "CODICE-42" });
+        async Task<JsonElement> Resend(string ragione) => JsonDocument.Parse(await (await admin.Post("/Admin/ResendReferralCode", Form(ragione))).Content.ReadAsStringAsync()).RootElement;
 
         Assert.False((await Resend("")).GetProperty("success").GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.Post("/Admin/SendReferralCode", Form("Onoranze Reinvio"))).StatusCode);
         Assert.Empty(Mailbox.To(email));
         Assert.True((await Resend("Onoranze Reinvio")).GetProperty("success").GetBoolean());
         Assert.Contains("CODICE-42", Assert.Single(Mailbox.To(email)).Body);
