@@ -24,11 +24,19 @@ namespace QuanoVex.Controllers
 	public class HomeController : Controller
     {
 		private readonly ApplicationDbContext _context;
-		private readonly HttpClient _httpClient;
+		private static readonly HttpClient _httpClient = new HttpClient();
 		public HomeController()
         {
 			_context = new ApplicationDbContext();
-			_httpClient = new HttpClient();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				_context.Dispose();
+			}
+			base.Dispose(disposing);
 		}
 
 		public async Task<ActionResult> Index()
@@ -146,7 +154,9 @@ namespace QuanoVex.Controllers
 
 				// The message goes to the sender's own mailbox, so staff receive it there.
 				mailMessage.To.Add(senderEmail);
-				smtpClient.Send(mailMessage);
+				using (smtpClient)
+				using (mailMessage)
+					smtpClient.Send(mailMessage);
 
 				TempData["Message"] = $"Grazie per averci contattato!";
 				// Redirecting after the send means refreshing the page does not post the form
@@ -430,7 +440,9 @@ namespace QuanoVex.Controllers
 			</div>";
 
 			mailMessage.To.Add(senderEmail);
-			smtpClient.Send(mailMessage);
+			using (smtpClient)
+			using (mailMessage)
+				smtpClient.Send(mailMessage);
 		}
 
 		/// <summary>
