@@ -28,7 +28,7 @@ namespace Quanovex.Migrations
             // change.
             DropIndex("dbo.Referrals", new[] { "ApplicationUserId" });
             DropPrimaryKey("dbo.Referrals");
-            AlterColumn("dbo.Referrals", "ApplicationUserId", c => c.String());
+            AlterColumn("dbo.Referrals", "ApplicationUserId", c => c.String(nullable: false, maxLength: 128));
             AddPrimaryKey("dbo.Referrals", "ReferralId");
             RenameColumn(table: "dbo.Referrals", name: "ApplicationUserId", newName: "ApplicationUser_Id");
             AddColumn("dbo.Referrals", "ApplicationUserId", c => c.String());

@@ -30,10 +30,9 @@ namespace Quanovex.Migrations
             AlterColumn("dbo.Referrals", "ApplicationUser_Id", c => c.String(nullable: false, maxLength: 128));
             DropColumn("dbo.Referrals", "ReferralId");
             DropColumn("dbo.AspNetUsers", "ReferralId");
-            // The key returns to the old column name only after the rename below, so it is added
-            // while the column still holds its new name.
-            AddPrimaryKey("dbo.Referrals", "ApplicationUserId");
+            // The key returns to the column once it has its old name back.
             RenameColumn(table: "dbo.Referrals", name: "ApplicationUser_Id", newName: "ApplicationUserId");
+            AddPrimaryKey("dbo.Referrals", "ApplicationUserId");
             CreateIndex("dbo.Referrals", "ApplicationUserId");
         }
     }
