@@ -675,10 +675,10 @@ namespace QuanoVex.Controllers
                             <h1>Codice Referral Partner</h1>
                         </div>
                         <div class='content'>
-                            <p>Gentile <strong>{ragioneSociale}</strong>,</p>
+                            <p>Gentile <strong>{HttpUtility.HtmlEncode(ragioneSociale)}</strong>,</p>
                             <p>Grazie per aver aderito al nostro programma di partnership. Di seguito trovi il codice referral che potrai utilizzare per tutte le attività concordate.</p>
                             
-                            <div class='code-box'>{code}</div>
+                            <div class='code-box'>{HttpUtility.HtmlEncode(code)}</div>
                             
                             <p>Il codice è attivo da oggi, {currentDate}.</p>
                             <p>Per qualsiasi domanda o assistenza, non esitare a contattarci.</p>

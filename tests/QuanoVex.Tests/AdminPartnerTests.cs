@@ -99,8 +99,10 @@ public class AdminPartnerTests
         Assert.False((await Resend("")).GetProperty("success").GetBoolean());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.Post("/Admin/SendReferralCode", Form("Onoranze Reinvio"))).StatusCode);
         Assert.Empty(Mailbox.To(email));
-        Assert.True((await Resend("Onoranze Reinvio")).GetProperty("success").GetBoolean());
-        Assert.Contains("CODICE-42", Assert.Single(Mailbox.To(email)).Body);
+        Assert.True((await Resend("Onoranze Reinvio & Figli")).GetProperty("success").GetBoolean());
+        var body = Assert.Single(Mailbox.To(email)).Body;
+        Assert.Contains("CODICE-42", body);
+        Assert.Contains("Onoranze Reinvio &amp; Figli", body);
     }
 }
 
