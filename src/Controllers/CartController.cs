@@ -48,7 +48,7 @@ namespace QuanoVex.Controllers
 		[HttpPost]
 		public ActionResult AddToCart([System.Web.Http.FromBody] OrdineDto dto)
 		{
-			var carrello = (OrdineDto)Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+			var carrello = Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 
 			foreach (var item in dto.SelectedProducts)
 				item.Prezzo = _context.Prodotto.Find(item.AbbonamentoId ?? item.ProdottoId)?.Prezzo ?? 0;
@@ -74,7 +74,7 @@ namespace QuanoVex.Controllers
 
 		public ActionResult GetCart()
 		{
-			var cart = (OrdineDto)HttpContext.Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+			var cart = HttpContext.Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 
 			foreach (var item in cart.SelectedProducts)
 			{
@@ -184,7 +184,7 @@ namespace QuanoVex.Controllers
 		[HttpPost]
 		public ActionResult FinalizeCart([System.Web.Http.FromBody] ApplicationUserDto dto)
 		{
-			var cart = (OrdineDto)Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+			var cart = Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 
 			if (cart.SelectedProducts.Count == 0)
 			{
@@ -310,7 +310,7 @@ namespace QuanoVex.Controllers
 
 		public ActionResult GetCartItems()
 		{
-			var cart = (OrdineDto)Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+			var cart = Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 
 			foreach (var item in cart.SelectedProducts)
 			{
@@ -357,7 +357,7 @@ namespace QuanoVex.Controllers
 		{
 			try
 			{
-				var carrello = (OrdineDto)HttpContext.Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+				var carrello = HttpContext.Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 
 				var prodotto = carrello.SelectedProducts?.FirstOrDefault(p => p.ProdottoId == id);
 
@@ -395,7 +395,7 @@ namespace QuanoVex.Controllers
 
 		public ActionResult Less(Guid id)
 		{
-			var carrello = (OrdineDto)Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+			var carrello = Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 
 			var prodotto = carrello.SelectedProducts.FirstOrDefault(x => x.ProdottoId == id);
 
@@ -418,7 +418,7 @@ namespace QuanoVex.Controllers
 
 		public ActionResult More(Guid id)
 		{
-			var carrello = (OrdineDto)Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+			var carrello = Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 
 			var prodotto = carrello.SelectedProducts.FirstOrDefault(x => x.ProdottoId == id);
 
@@ -438,7 +438,7 @@ namespace QuanoVex.Controllers
 		[HttpPost]
 		public ActionResult CreateCheckoutSession(bool hasRatealeProducts = false)
 		{
-			var cart = (OrdineDto)Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
+			var cart = Session.GetObjectFromJson<OrdineDto>("Cart") ?? new OrdineDto();
 			var ordineId = Session.GetString("OrdineId") ?? string.Empty;
 
 			if (cart.SelectedProducts.Count == 0)
