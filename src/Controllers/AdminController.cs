@@ -7,6 +7,7 @@ using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.Entity;
 using System.IO;
@@ -108,7 +109,7 @@ namespace QuanoVex.Controllers
                 }
             }
 
-            var prodotto = new Models.Prodotto
+            var prodotto = new Prodotto
             {
                 Id = Guid.NewGuid(),
                 Nome = model.Nome,
@@ -140,7 +141,7 @@ namespace QuanoVex.Controllers
 
         [HttpPost]
         [Authorize(Roles = "Admin")]
-        public ActionResult EditProdotto(Models.Prodotto model)
+        public ActionResult EditProdotto(Prodotto model)
         {
             if (!ModelState.IsValid)
             {
@@ -443,9 +444,9 @@ namespace QuanoVex.Controllers
                 PercentualeReferral = model.PercentualeReferral
             };
 
-            var manager = new Microsoft.AspNet.Identity.UserManager<ApplicationUser>(
-                new Microsoft.AspNet.Identity.EntityFramework.UserStore<ApplicationUser>(_context));
-            manager.UserValidator = new Microsoft.AspNet.Identity.UserValidator<ApplicationUser>(manager)
+            var manager = new UserManager<ApplicationUser>(
+                new UserStore<ApplicationUser>(_context));
+            manager.UserValidator = new UserValidator<ApplicationUser>(manager)
             {
                 AllowOnlyAlphanumericUserNames = false,
                 RequireUniqueEmail = true
@@ -459,8 +460,8 @@ namespace QuanoVex.Controllers
                 return View(model);
             }
 
-            var roleManager = new Microsoft.AspNet.Identity.RoleManager<Microsoft.AspNet.Identity.EntityFramework.IdentityRole>(
-                new Microsoft.AspNet.Identity.EntityFramework.RoleStore<Microsoft.AspNet.Identity.EntityFramework.IdentityRole>(_context));
+            var roleManager = new RoleManager<IdentityRole>(
+                new RoleStore<IdentityRole>(_context));
             if (!roleManager.RoleExists("AgencyPartner"))
             {
                 roleManager.Create(new IdentityRole("AgencyPartner"));
@@ -592,12 +593,12 @@ namespace QuanoVex.Controllers
 
         private void SendReferralCode(string ragioneSociale, string emailPartner, string code)
         {
-            string mittente = global::System.Configuration.ConfigurationManager.AppSettings["EmailSender"];
-            string password = global::System.Configuration.ConfigurationManager.AppSettings["EmailPassword"];
+            string mittente = ConfigurationManager.AppSettings["EmailSender"];
+            string password = ConfigurationManager.AppSettings["EmailPassword"];
 
             try
             {
-                using (SmtpClient smtp = new SmtpClient(global::System.Configuration.ConfigurationManager.AppSettings["SmtpArubaHost"]))
+                using (SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["SmtpArubaHost"]))
                 {
                     smtp.Port = 587;
                     smtp.Credentials = new NetworkCredential(mittente, password);

@@ -589,7 +589,7 @@ namespace QuanoVex.Controllers
 				return "Nessun prodotto selezionato";
 			}
 
-			var builder = new System.Text.StringBuilder("Prodotti acquistati:\n");
+			var builder = new StringBuilder("Prodotti acquistati:\n");
 			var prodotti = _context.Prodotto.ToList();
 
 			foreach (var product in selectedProducts)
@@ -1343,7 +1343,7 @@ namespace QuanoVex.Controllers
 					<div style='margin-bottom: 18px;'>
 						<div style='font-size:16px;'><strong>{item.Quantita}x - {nomeProdottoDettagli}</strong></div>";
 				if (!string.IsNullOrWhiteSpace(item.Messaggio)) dettagliHtml += "<div style='margin-left:10px;color:#666;'>• Messaggio: " + item.Messaggio + "</div>";
-				if (item.Colore != Enums.Colore.Nessuno) dettagliHtml += $"<div style='margin-left:10px;color:#666;'>• Colore Fiori: {item.Colore}</div>";
+				if (item.Colore != Colore.Nessuno) dettagliHtml += $"<div style='margin-left:10px;color:#666;'>• Colore Fiori: {item.Colore}</div>";
 				if (!string.IsNullOrWhiteSpace(item.NotaFiori)) dettagliHtml += "<div style='margin-left:10px;color:#666;'>• Nota Fiori: " + item.NotaFiori + "</div>";
 				if (!string.IsNullOrWhiteSpace(item.NotaConsegna)) dettagliHtml += "<div style='margin-left:10px;color:#666;'>• Nota Consegna: " + item.NotaConsegna + "</div>";
 				dettagliHtml += $@"
