@@ -122,7 +122,7 @@ namespace QuanoVex.Controllers
 					ViewBag.Sconto = sconto;
 				}
 			}
-			ViewBag.Alert = (cart.SelectedProducts.Count > 0 && !cart.SelectedProducts.Any(x => x.Categoria != 4)).ToString().ToLower();
+			ViewBag.Alert = (cart.SelectedProducts.Count > 0 && !cart.SelectedProducts.Any(x => x.Categoria != (int)Categoria.Altro)).ToString().ToLower();
 
 			ExternalDataDto externalData = new ExternalDataDto();
 			string externalKey = Session["ExternalKey"] as string;

@@ -282,8 +282,8 @@ namespace QuanoVex.Controllers
 				}
 
 			}
-			// Lines with category 4 are left out of the cart shown on this page.
-			ViewBag.Carrello = cart.SelectedProducts.Where(x => x.Categoria != 4).ToList();
+			// Accessory lines (Altro) are left out of the cart shown on this page.
+			ViewBag.Carrello = cart.SelectedProducts.Where(x => x.Categoria != (int)Categoria.Altro).ToList();
 
 			ExternalDataDto dati = null;
 			if (!string.IsNullOrEmpty(externalKey))
