@@ -213,12 +213,12 @@ namespace QuanoVex.Controllers
 				// then 30 and below, then 100 and above. With prices 25, 50 and 150 the order is
 				// 50, 25, 150. A price of exactly 30 falls in the second band and exactly 100 in
 				// the third, so each product lands in exactly one band.
-				var fasciaEconomica = products
+				var fasciaPremium = products
 				.Where(x => x.Prezzo < 100 && x.Prezzo > 30 && x.Attivo)
 				.OrderBy(x => x.Prezzo)
 				.ToList();
 
-				var fasciaPremium = products
+				var fasciaEconomica = products
 					.Where(x => x.Prezzo <= 30 && x.Attivo)
 					.OrderBy(x => x.Prezzo)
 					.ToList();
@@ -229,8 +229,8 @@ namespace QuanoVex.Controllers
 					.ToList();
 
 				var productsByFasceDiPrezzo = new List<Prodotto>();
-				productsByFasceDiPrezzo.AddRange(fasciaEconomica);
 				productsByFasceDiPrezzo.AddRange(fasciaPremium);
+				productsByFasceDiPrezzo.AddRange(fasciaEconomica);
 				productsByFasceDiPrezzo.AddRange(fasciaLusso);
 
 				return View(productsByFasceDiPrezzo);
