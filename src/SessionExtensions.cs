@@ -27,8 +27,7 @@ public static class SessionExtensions
 
     public static string GetString(this HttpSessionStateBase session, string key)
     {
-        var value = session[key] as string;
-        return value;
+        return session[key] as string;
     }
 
     public static void SetString(this HttpSessionStateBase session, string key, string value)

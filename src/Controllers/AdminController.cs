@@ -46,8 +46,7 @@ namespace QuanoVex.Controllers
                 .Include(x => x.ApplicationUser)
                 .Include(x => x.Dettaglio)
                 .Where(x => x.Pagato).ToList();
-            var Prodotti = _context.Prodotto.ToList();
-            ViewBag.Prodotti = Prodotti;
+            ViewBag.Prodotti = _context.Prodotto.ToList();
             return View(OrdiniPagati);
         }
 
@@ -58,8 +57,7 @@ namespace QuanoVex.Controllers
                 .Include(x => x.ApplicationUser)
                 .Include(x => x.Dettaglio)
                 .Where(x => x.Pagato).ToList();
-            var Prodotti = _context.Prodotto.ToList();
-            ViewBag.Prodotti = Prodotti;
+            ViewBag.Prodotti = _context.Prodotto.ToList();
             return View(OrdiniPagati);
         }
 
@@ -286,13 +284,12 @@ namespace QuanoVex.Controllers
             }
 
             var file = Request.Files.Count > 0 ? Request.Files[0] : null;
-            string fullPath = string.Empty;
             if (file != null && file.ContentLength > 0)
             {
                 string caricamenti = Server.MapPath("~/Content/caricamenti");
                 Directory.CreateDirectory(caricamenti);
                 string fileName = $"{Guid.NewGuid()}_{Path.GetFileName(file.FileName)}";
-                fullPath = Path.Combine(caricamenti, fileName);
+                string fullPath = Path.Combine(caricamenti, fileName);
                 file.SaveAs(fullPath);
                 articolo.Immagine = "/Content/caricamenti/" + fileName;
             }
@@ -355,8 +352,7 @@ namespace QuanoVex.Controllers
                 })
                 .ToList();
 
-            var Prodotti = _context.Prodotto.ToList();
-            ViewBag.Prodotti = Prodotti;
+            ViewBag.Prodotti = _context.Prodotto.ToList();
             return View(list);
         }
 
@@ -755,8 +751,7 @@ namespace QuanoVex.Controllers
         [OutputCache(Duration = 0, Location = System.Web.UI.OutputCacheLocation.None, NoStore = true)]
         public ActionResult Error()
         {
-            var requestId = Guid.NewGuid().ToString();
-            return View(new ErrorViewModel { RequestId = requestId });
+            return View(new ErrorViewModel { RequestId = Guid.NewGuid().ToString() });
         }
     }
 }

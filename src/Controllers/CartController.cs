@@ -87,11 +87,9 @@ namespace QuanoVex.Controllers
 							Immagine = x.Immagine,
 						}).FirstOrDefault();
 
-					var abbonamento = _context.Prodotto.FirstOrDefault(x => x.Id == item.ProdottoId)?.Nome;
-
 					item.Immagine = info?.Immagine;
 					item.NomeProdotto = info?.Nome;
-					item.NomeDettaglioProdotto = abbonamento;
+					item.NomeDettaglioProdotto = _context.Prodotto.FirstOrDefault(x => x.Id == item.ProdottoId)?.Nome;
 				}
 				else
 				{
@@ -323,11 +321,9 @@ namespace QuanoVex.Controllers
 							Immagine = x.Immagine,
 						}).FirstOrDefault();
 
-					var abbonamento = _context.Prodotto.FirstOrDefault(x => x.Id == item.ProdottoId)?.Nome;
-
 					item.Immagine = info?.Immagine;
 					item.NomeProdotto = info?.Nome;
-					item.NomeDettaglioProdotto = abbonamento;
+					item.NomeDettaglioProdotto = _context.Prodotto.FirstOrDefault(x => x.Id == item.ProdottoId)?.Nome;
 				}
 				else
 				{
@@ -343,12 +339,10 @@ namespace QuanoVex.Controllers
 				}
 			}
 
-			var totale = cart.SelectedProducts.Sum(x => (x.Quantita * x.Prezzo));
-
 			return Json(new
 			{
 				prodotti = cart.SelectedProducts,
-				totale = totale
+				totale = cart.SelectedProducts.Sum(x => (x.Quantita * x.Prezzo))
 			}, JsonRequestBehavior.AllowGet);
 		}
 
@@ -596,13 +590,11 @@ namespace QuanoVex.Controllers
 			{
 				if (product.AbbonamentoId != null)
 				{
-					var abbonamento = prodotti.FirstOrDefault(x => x.Id == product.AbbonamentoId.Value)?.Nome;
-					product.NomeProdotto = abbonamento;
+					product.NomeProdotto = prodotti.FirstOrDefault(x => x.Id == product.AbbonamentoId.Value)?.Nome;
 				}
 				else
 				{
-					var prodottoBase = prodotti.FirstOrDefault(x => x.Id == product.ProdottoId)?.Nome;
-					product.NomeProdotto = prodottoBase;
+					product.NomeProdotto = prodotti.FirstOrDefault(x => x.Id == product.ProdottoId)?.Nome;
 				}
 
 				builder.AppendLine($"• {product.NomeProdotto} (Qtà: {product.Quantita})");

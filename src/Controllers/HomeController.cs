@@ -264,11 +264,10 @@ namespace QuanoVex.Controllers
 					.Where(x => x.Id == item.AbbonamentoId.Value)
 					.Select(x => new { x.Nome, x.Immagine })
 					.FirstOrDefault();
-					var abbonamento = _context.Prodotto.FirstOrDefault(x => x.Id == item.ProdottoId)?.Nome;
 
 					item.Immagine = result?.Immagine;
 					item.NomeProdotto = result?.Nome;
-					item.NomeDettaglioProdotto = abbonamento;
+					item.NomeDettaglioProdotto = _context.Prodotto.FirstOrDefault(x => x.Id == item.ProdottoId)?.Nome;
 				}
 				else
 				{
@@ -451,11 +450,9 @@ namespace QuanoVex.Controllers
 		[OutputCache(Duration = 0, Location = OutputCacheLocation.None, NoStore = true)]
 		public ActionResult Error()
 		{
-			var requestId = Guid.NewGuid().ToString();
-
 			return View(new ErrorViewModel
 			{
-				RequestId = requestId
+				RequestId = Guid.NewGuid().ToString()
 			});
 		}
 	}
