@@ -196,10 +196,10 @@ namespace QuanoVex.Controllers
         [Authorize(Roles = "Admin")]
         public ActionResult DeleteProdotto(Guid id)
         {
-            var c = _context.Prodotto.Find(id);
-            if (c != null)
+            var prodotto = _context.Prodotto.Find(id);
+            if (prodotto != null)
             {
-                _context.Prodotto.Remove(c);
+                _context.Prodotto.Remove(prodotto);
                 _context.SaveChanges();
                 TempData["Successo"] = "Prodotto eliminato con successo!";
             }
@@ -309,10 +309,10 @@ namespace QuanoVex.Controllers
         [Authorize(Roles = "Admin")]
         public ActionResult DeleteArticle(Guid id)
         {
-            var c = _context.ArticoloBlog.Find(id);
-            if (c != null)
+            var articolo = _context.ArticoloBlog.Find(id);
+            if (articolo != null)
             {
-                _context.ArticoloBlog.Remove(c);
+                _context.ArticoloBlog.Remove(articolo);
                 _context.SaveChanges();
                 TempData["Successo"] = "Articolo eliminato con successo!";
             }
