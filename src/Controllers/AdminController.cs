@@ -425,6 +425,7 @@ namespace QuanoVex.Controllers
                 Email = model.Email,
                 UserName = model.Email,
                 Azienda = true,
+                IsAttivo = true,
                 CAP = model.CAP,
                 CodiceFiscale = model.CodiceFiscale,
                 Città = model.Citta,

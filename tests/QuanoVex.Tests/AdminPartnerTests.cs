@@ -62,14 +62,15 @@ public class AdminPartnerTests
 
         Assert.Equal(HttpStatusCode.NotFound, (await admin.Get($"/Admin/DeletePartner/{id}")).StatusCode);
         Assert.Equal(before, State());
-        await admin.PostForm("/Admin/PartnerList", $"/Admin/DeletePartner/{id}");
+        var off = await admin.PostForm("/Admin/PartnerList", $"/Admin/DeletePartner/{id}");
         var switched = State();
-        var page = await admin.PostForm("/Admin/PartnerList", $"/Admin/DeletePartner/{id}");
+        var on = await admin.PostForm("/Admin/PartnerList", $"/Admin/DeletePartner/{id}");
 
-        Assert.Equal("0/1", before);
-        Assert.Equal("1/0", switched);
-        Assert.Equal("0/1", State());
-        Assert.Contains("Partner disattivato con successo!", page);
+        Assert.Equal("1/1", before);
+        Assert.Equal("0/0", switched);
+        Assert.Contains("Partner disattivato con successo!", off);
+        Assert.Equal("1/1", State());
+        Assert.Contains("Partner riattivato con successo", on);
     }
 
     [Fact]
